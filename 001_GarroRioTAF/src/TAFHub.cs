@@ -140,6 +140,7 @@ namespace GarroRio.TAF
             }
 
             DropTable(s);
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             using (FileStream stream = File.Open(Names[0], FileMode.Open, FileAccess.Read))
             {
                 // Auto-detect format, supports:
@@ -185,7 +186,7 @@ namespace GarroRio.TAF
                         {
                             for (int i = 0; i < reader.FieldCount; i++)
                             {
-                                data[i] = reader.GetValue(i).ToString();
+                                data[i] = reader.GetValue(i)?.ToString();
                             }
                             recnum = CreateRow(s, data, template, recnum);
                         }
@@ -589,7 +590,7 @@ namespace GarroRio.TAF
                 {
                     SqliteConnection SqliteCon;
                     string path = SetDBPath(CacheName);
-                    string db = @"Data Source=" + path + ";";
+                    string db = @"Data Source=" + path + ";Pooling=False;";
                     SqliteCon = new SqliteConnection(db);
                     if (SqliteCon != null)
                     {
