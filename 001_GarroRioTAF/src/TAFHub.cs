@@ -834,13 +834,11 @@ namespace GarroRio.TAF
             {
                 if (Dg.Limit.EndsWith("%"))
                 {
-                    // The multiply happens before the divide, so integer division truncates only
-                    // at the end. For example, 250 rows at "10%" gives 2500 / 100 = 25. The
-                    // division is integer division, so Math.Round sees a whole number and 255 rows
-                    // at "10%" gives 25, not 26. The product can overflow long for very large
-                    // cross products.
+                    // The multiply happens before the divide, and the divide is done in double, so
+                    // Math.Round rounds the result: 255 rows at "10%" gives 25.5, rounded to 26.
+                    // The product can overflow long for very large cross products.
                     long t = Max_rows * long.Parse(Dg.Limit.Trim('%')); // Convert percentage into long
-                    Limit = (long)Math.Round((double)(t / 100));
+                    Limit = (long)Math.Round(t / 100.0);
                 }
                 else
                 {
@@ -975,10 +973,10 @@ namespace GarroRio.TAF
                     Curr_block++;
                     break;
                 case "RANDOM":
-                    // This scales by Max_rows - 1, so the last index is never drawn when not
-                    // unique. In UNIQUE mode, Max_rows shrinks with each draw, so this works as an
-                    // offset into the remaining _TAFRND rows rather than as a combination number.
-                    Curr_row = (long)(Rnd.NextDouble() * (Max_rows - 1));
+                    // This scales by Max_rows, so every index from 0 to Max_rows - 1 can be drawn.
+                    // In UNIQUE mode, Max_rows shrinks with each draw, so this works as an offset
+                    // into the remaining _TAFRND rows rather than as a combination number.
+                    Curr_row = (long)(Rnd.NextDouble() * Max_rows);
                     if (Unique)
                     {
                         SqliteDataReader sr = new SqliteCommand("SELECT _TAFID FROM _TAFRND LIMIT 1 OFFSET " + Curr_row.ToString(), THub.SqlCon[""]).ExecuteReader();
@@ -1068,6 +1066,7 @@ namespace GarroRio.TAF
                     // text. The CHAR(128) columns created by CreateTable fit this.
                     row[column.ColumnName] = reader.GetString(i);
                 }
+                reader.Close();
             }
             dt.Rows.Add(row);
             return dt;
