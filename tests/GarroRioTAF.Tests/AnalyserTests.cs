@@ -5,7 +5,7 @@ using Xunit;
 
 namespace GarroRio.TAF.Tests
 {
-    public class AnalyserTests
+    public class AnalyserTests : Setup
     {
         private static int Run(string[] args, out string output)
         {

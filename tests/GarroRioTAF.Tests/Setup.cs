@@ -10,10 +10,10 @@ using Xunit;
 namespace GarroRio.TAF.Tests
 {
     /// <summary>
-    /// Every test runs at the repository root, where the sample paths start, with a TEMP folder
-    /// of its own for the caches.
+    /// The base of every test class: each test runs at the repository root, where the sample paths
+    /// start, with a TEMP folder of its own for the caches.
     /// </summary>
-    public static class Setup
+    public abstract class Setup
     {
         public static readonly string Temp = Path.Combine(Path.GetTempPath(), "GarroRioTAF.Tests");
         public static readonly string Hub = "samples/hub.json";

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace GarroRio.TAF.Tests
 {
-    public class TAFDataGroupTests
+    public class TAFDataGroupTests : Setup
     {
         private static string Combination(DataTable row)
         {

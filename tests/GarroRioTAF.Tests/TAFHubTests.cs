@@ -7,7 +7,7 @@ using Xunit;
 
 namespace GarroRio.TAF.Tests
 {
-    public class TAFHubTests
+    public class TAFHubTests : Setup
     {
         [Fact]
         public void ConfigFromJsonGivesPlainNamesTheDefaultCache()
