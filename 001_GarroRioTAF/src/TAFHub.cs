@@ -411,6 +411,10 @@ namespace GarroRio.TAF
                 throw new System.Exception("SetOutput: Invalid Source name '" + table + "'");
             }
             Source S;
+            if (!table.Contains("."))
+            {
+                table = "." + table;
+            }
             string[] CacheName = table.Split('.');
 
             // The first use of a cache here recreates the given table empty. Any later call for
@@ -451,6 +455,10 @@ namespace GarroRio.TAF
                 throw new System.Exception("WriteCache: Invalid Source name '" + table + "'");
             }
             SqliteDataReader reader;
+            if (!table.Contains("."))
+            {
+                table = "." + table;
+            }
             string[] CacheName = table.Split('.');
 
             if (SqlCon.ContainsKey(CacheName[0]))

@@ -121,6 +121,8 @@ namespace GarroRio.TAF.Tests
             hub.SetOutput("Out.Results", "logout", "ok");
             DataTable values = hub.GetOutput("Out.Results", "login");
             Assert.Equal(new[] { "ok", "retry" }, values.Rows.Cast<DataRow>().Select(r => (string)r["Value"]));
+            hub.SetOutput("Results", "login", "ok");
+            Assert.Equal("ok", hub.GetOutput("Results", "login").Rows[0]["Value"]);
             hub.Close();
 
             TAFHub next = new TAFHub();
