@@ -766,14 +766,14 @@ namespace GarroRio.TAF
         }
 
         /// <summary>
-        /// A field is quoted only when it contains a comma. Embedded quotes and newlines are
-        /// written unchanged.
+        /// A field is quoted only when it contains a comma, and then its embedded quotes are
+        /// doubled. Newlines are written unchanged.
         /// </summary>
         private string Rabbit(string text)
         {
             if (text.Contains(","))
             {
-                text = "\"" + text + "\"";
+                text = "\"" + text.Replace("\"", "\"\"") + "\"";
             }
             return text;
         }
@@ -866,10 +866,11 @@ namespace GarroRio.TAF
             }
             else
             {
-                // The split is taken from the whole match, so the parts are the keyword and its
-                // argument. "RANDOM UNIQUE" gives two parts and "RANDOM" gives one. With more than
-                // one space before UNIQUE, the split yields empty entries and the length is not 2.
-                PlanType = m.Groups[0].Value.ToString().Split(' ');
+                // The split is taken from the whole match, trailing spaces trimmed, so the parts are
+                // the keyword and its argument. "RANDOM UNIQUE" gives two parts and "RANDOM" gives
+                // one. With more than one space before UNIQUE, the split yields empty entries and
+                // the length is not 2.
+                PlanType = m.Groups[0].Value.ToString().TrimEnd().Split(' ');
                 switch (PlanType[0])
                 {
                     case "EVERY":
@@ -1133,7 +1134,7 @@ namespace GarroRio.TAF
         {
             if (text.Contains(","))
             {
-                text = "\"" + text + "\"";
+                text = "\"" + text.Replace("\"", "\"\"") + "\"";
             }
             return text;
         }
