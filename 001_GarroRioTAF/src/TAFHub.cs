@@ -518,7 +518,7 @@ namespace GarroRio.TAF
                     int cnt = row.ItemArray.Length;
                     foreach (var col in row.ItemArray)
                     {
-                        ReportStream.Write(Rabbit(col.ToString()) + ",");
+                        ReportStream.Write(QuoteCsvField(col.ToString()) + ",");
                     }
                 }
             }
@@ -769,7 +769,7 @@ namespace GarroRio.TAF
         /// A field is quoted only when it contains a comma, and then its embedded quotes are
         /// doubled. Newlines are written unchanged.
         /// </summary>
-        private string Rabbit(string text)
+        private string QuoteCsvField(string text)
         {
             if (text.Contains(","))
             {
@@ -1095,7 +1095,7 @@ namespace GarroRio.TAF
                     int cnt = dt.Columns.Count;
                     foreach (DataColumn col in dt.Columns)
                     {
-                        stream.Write(Rabbit(col.ColumnName));
+                        stream.Write(QuoteCsvField(col.ColumnName));
                         if ((cnt -= 1) > 0)
                         {
                             stream.Write(",");
@@ -1111,7 +1111,7 @@ namespace GarroRio.TAF
                     int cnt = row.ItemArray.Length;
                     foreach (var col in row.ItemArray)
                     {
-                        stream.Write(Rabbit(col.ToString()));
+                        stream.Write(QuoteCsvField(col.ToString()));
                         if ((cnt -= 1) > 0)
                         {
                             stream.Write(",");
@@ -1130,7 +1130,7 @@ namespace GarroRio.TAF
             }
         }
 
-        private String Rabbit(string text)
+        private string QuoteCsvField(string text)
         {
             if (text.Contains(","))
             {
