@@ -334,11 +334,11 @@ namespace GarroRio.TAF
             OpenSqliteDb("");
             foreach (Source s in Config.Sources)
             {
-                string[] CacheName = s.Name.Split('.');
-                if (!SqlCon.ContainsKey(CacheName[0]))
+                string[] Names = s.Name.Split('.');
+                if (!SqlCon.ContainsKey(Names[0]))
                 {
-                    DeleteSqliteDb(CacheName[0]);
-                    OpenSqliteDb(CacheName[0]);
+                    DeleteSqliteDb(Names[0]);
+                    OpenSqliteDb(Names[0]);
                 }
                 string SourceType = s.Type;
                 if (SourceType == "csv" || SourceType == "xls" || SourceType == "xlsx")
@@ -353,7 +353,7 @@ namespace GarroRio.TAF
                 // rows.
                 if (s.Filter != null && s.Filter.Length > 0)
                 {
-                    SqliteDataReader reader = new SqliteCommand("SELECT count(*) FROM (" + s.Filter + ")", SqlCon[CacheName[0]]).ExecuteReader();
+                    SqliteDataReader reader = new SqliteCommand("SELECT count(*) FROM (" + s.Filter + ")", SqlCon[Names[0]]).ExecuteReader();
                     reader.Read();
                     s.Count = reader.GetInt32(0);
                     reader.Close();
@@ -415,19 +415,19 @@ namespace GarroRio.TAF
             {
                 table = "." + table;
             }
-            string[] CacheName = table.Split('.');
+            string[] Names = table.Split('.');
 
             // The first use of a cache here recreates the given table empty. Any later call for
             // the same cache only inserts, and FindSource throws if this table was never
             // registered.
-            if (!SqlCon.ContainsKey(CacheName[0]))
+            if (!SqlCon.ContainsKey(Names[0]))
             {
-                OpenSqliteDb(CacheName[0]);
+                OpenSqliteDb(Names[0]);
 
                 // Create table
 
-                new SqliteCommand("DROP TABLE IF EXISTS " + CacheName[1], SqlCon[CacheName[0]]).ExecuteNonQuery();
-                new SqliteCommand("CREATE TABLE " + CacheName[1] + " (Key CHAR(32), Value CHAR(128))", SqlCon[CacheName[0]]).ExecuteNonQuery();
+                new SqliteCommand("DROP TABLE IF EXISTS " + Names[1], SqlCon[Names[0]]).ExecuteNonQuery();
+                new SqliteCommand("CREATE TABLE " + Names[1] + " (Key CHAR(32), Value CHAR(128))", SqlCon[Names[0]]).ExecuteNonQuery();
 
                 // Because we have to create a new Source, very generically, I did not want to
                 // refactor out this function from the JSON file parsing sections of code.
@@ -439,7 +439,7 @@ namespace GarroRio.TAF
                 S = FindSource(table);
             }
 
-            SqliteCommand insert = new SqliteCommand("INSERT INTO " + CacheName[1] + " (Key, Value) VALUES (@key, @value)", SqlCon[CacheName[0]]);
+            SqliteCommand insert = new SqliteCommand("INSERT INTO " + Names[1] + " (Key, Value) VALUES (@key, @value)", SqlCon[Names[0]]);
             insert.Parameters.AddWithValue("@key", key ?? "");
             insert.Parameters.AddWithValue("@value", value ?? "");
             insert.ExecuteNonQuery();
@@ -459,12 +459,12 @@ namespace GarroRio.TAF
             {
                 table = "." + table;
             }
-            string[] CacheName = table.Split('.');
+            string[] Names = table.Split('.');
 
-            if (SqlCon.ContainsKey(CacheName[0]))
+            if (SqlCon.ContainsKey(Names[0]))
             {
 
-                SqliteCommand select = new SqliteCommand("SELECT Value FROM " + CacheName[1] + " WHERE Key = @key", SqlCon[CacheName[0]]);
+                SqliteCommand select = new SqliteCommand("SELECT Value FROM " + Names[1] + " WHERE Key = @key", SqlCon[Names[0]]);
                 select.Parameters.AddWithValue("@key", key ?? "");
                 reader = select.ExecuteReader();
 
@@ -482,7 +482,7 @@ namespace GarroRio.TAF
                 reader.Close();
                 return dt;
             }
-            throw new System.Exception("GetOutput: Cache not found " + CacheName[0]);
+            throw new System.Exception("GetOutput: Cache not found " + Names[0]);
         }
 
         public void SetReport(string Path)
@@ -586,7 +586,7 @@ namespace GarroRio.TAF
                     SqlCon[CacheName].Dispose();
                 }
             }
-            string path = SetDBPath(CacheName);
+            string path = GetDBPath(CacheName);
             File.Delete(path);
         }
 
@@ -597,7 +597,7 @@ namespace GarroRio.TAF
                 if (!SqlCon.ContainsKey(CacheName))
                 {
                     SqliteConnection SqliteCon;
-                    string path = SetDBPath(CacheName);
+                    string path = GetDBPath(CacheName);
                     string db = @"Data Source=" + path + ";Pooling=False;";
                     SqliteCon = new SqliteConnection(db);
                     if (SqliteCon != null)
@@ -616,7 +616,7 @@ namespace GarroRio.TAF
         /// <summary>
         /// All caches live in %TEMP%. "" maps to TAFHub.db and "x" maps to TAFHub-x.db.
         /// </summary>
-        private string SetDBPath(string CacheName)
+        private string GetDBPath(string CacheName)
         {
             string path;
             string tempPath = Environment.GetEnvironmentVariable("TEMP");
@@ -639,17 +639,17 @@ namespace GarroRio.TAF
 
         private void DropTable(Source s)
         {
-            string[] CacheName = s.Name.Split('.');
+            string[] Names = s.Name.Split('.');
 
-            new SqliteCommand("DROP TABLE IF EXISTS " + CacheName[1], SqlCon[CacheName[0]]).ExecuteNonQuery();
+            new SqliteCommand("DROP TABLE IF EXISTS " + Names[1], SqlCon[Names[0]]).ExecuteNonQuery();
         }
 
         private void CreateTable(Source s, string[] Fields)
         {
             string command;
-            string[] CacheName = s.Name.Split('.');
+            string[] Names = s.Name.Split('.');
 
-            command = "CREATE TABLE " + CacheName[1] + " (";
+            command = "CREATE TABLE " + Names[1] + " (";
             for (int i = 0; i < Fields.Length; i++)
             {
                 command = command + QuoteIdentifier(Fields[i]) + " CHAR(128)";
@@ -662,13 +662,13 @@ namespace GarroRio.TAF
                     command += ")";
                 }
             }
-            new SqliteCommand(command, SqlCon[CacheName[0]]).ExecuteNonQuery();
+            new SqliteCommand(command, SqlCon[Names[0]]).ExecuteNonQuery();
         }
 
         private string CreateTemplate(Source s, string[] Fields)
         {
-            string[] CacheName = s.Name.Split('.');
-            string template = "INSERT INTO " + CacheName[1] + " (";
+            string[] Names = s.Name.Split('.');
+            string template = "INSERT INTO " + Names[1] + " (";
 
             for (int i = 0; i < Fields.Length; i++)
             {
@@ -700,7 +700,7 @@ namespace GarroRio.TAF
         private long CreateRow(Source s, string[] Data, string sqltemplate, long RowNum)
         {
             string command;
-            string[] CacheName = s.Name.Split('.');
+            string[] Names = s.Name.Split('.');
 
             command = sqltemplate + " VALUES (";
             for (int i = 0; i < Data.Length; i++)
@@ -715,7 +715,7 @@ namespace GarroRio.TAF
                     command += ")";
                 }
             }
-            SqliteCommand insert = new SqliteCommand(command, SqlCon[CacheName[0]]);
+            SqliteCommand insert = new SqliteCommand(command, SqlCon[Names[0]]);
             for (int i = 0; i < Data.Length; i++)
             {
                 insert.Parameters.AddWithValue("@p" + i.ToString(), Data[i] ?? "");
