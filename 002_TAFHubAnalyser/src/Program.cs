@@ -21,17 +21,17 @@ namespace TAFHubAnalyser {
             try {
                 TAFHub theTAFHub = new TAFHub(args[0]);
                 theTAFHub.Open();
-                string tables;
+                string filtered;
                 Console.WriteLine("Sources:");
                 foreach (Source theSource in theTAFHub.Config.Sources) {
                     // A null filter and an empty filter both report as "No".
                     if (theSource.Filter != null && theSource.Filter.Length > 0) {
-                        tables = "Yes";
+                        filtered = "Yes";
                     }
                     else {
-                        tables = "No";
+                        filtered = "No";
                     }
-                    Console.WriteLine(string.Format("  {0} Rows:{1} Filter:{2}", theSource.Name, theSource.Count, tables));
+                    Console.WriteLine(string.Format("  {0} Rows:{1} Filter:{2}", theSource.Name, theSource.Count, filtered));
                 }
                 Console.WriteLine("DataGroups:");
                 foreach (DataGroup theDataGroup in theTAFHub.Config.Datagroups) {
