@@ -36,17 +36,13 @@ namespace GarroRio.TAF
         public TAFHub()
         {
             Config = new Root();
-            List<Source> S_list = new List<Source>();
-            Config.Sources = S_list;
+            Config.Sources = new List<Source>();
             Config.Datagroups = new List<DataGroup>();
         }
 
         private bool ValidateName(string name)
         {
-            Match m;
-
-            m = Regex.Match(name, Source_Pattern);
-            return m.Success;
+            return Regex.Match(name, Source_Pattern).Success;
         }
 
         public void AddSource(string name, string type, string path)
@@ -94,11 +90,9 @@ namespace GarroRio.TAF
             // handled, because input is split by line first.
             Regex regex = new Regex(",(?=(?:[^\"]*\"[^\"]*\")*(?![^\"]*\"))");
             fields = regex.Split(lines[0]);
-            int l = 1;
             for (int i = 0; i < fields.Length; i++)
             {
                 fields[i] = fields[i].Trim('"', ' ', '\t');
-                l += fields[i].Length + 1;
             }
 
             CreateTable(s, fields);
@@ -171,17 +165,15 @@ namespace GarroRio.TAF
                         reader.Read();
                         fields = new string[reader.FieldCount];
                         data = new string[reader.FieldCount];
-                        int l = 1;
                         for (int i = 0; i < reader.FieldCount; i++)
                         {
                             fields[i] = reader.GetValue(i).ToString();
-                            l += fields[i].Length + 1;
                         }
 
                         CreateTable(s, fields);
                         template = CreateTemplate(s, fields);
                         // The first row is the header, so the data count is RowCount minus one.
-                        s.Count = (long)reader.RowCount - 1;
+                        s.Count = reader.RowCount - 1;
                         while (reader.Read())
                         {
                             for (int i = 0; i < reader.FieldCount; i++)
@@ -515,7 +507,6 @@ namespace GarroRio.TAF
             {
                 foreach (DataRow row in dt.Rows)
                 {
-                    int cnt = row.ItemArray.Length;
                     foreach (var col in row.ItemArray)
                     {
                         ReportStream.Write(QuoteCsvField(col.ToString()) + ",");
@@ -594,21 +585,18 @@ namespace GarroRio.TAF
         {
             if (!SqlCon.ContainsKey(CacheName))
             {
-                if (!SqlCon.ContainsKey(CacheName))
+                SqliteConnection SqliteCon;
+                string path = GetDBPath(CacheName);
+                string db = @"Data Source=" + path + ";Pooling=False;";
+                SqliteCon = new SqliteConnection(db);
+                if (SqliteCon != null)
                 {
-                    SqliteConnection SqliteCon;
-                    string path = GetDBPath(CacheName);
-                    string db = @"Data Source=" + path + ";Pooling=False;";
-                    SqliteCon = new SqliteConnection(db);
-                    if (SqliteCon != null)
-                    {
-                        SqlCon[CacheName] = SqliteCon;
-                        SqliteCon.Open();
-                    }
-                    else
-                    {
-                        throw new System.Exception("OpenSqliteDb: '" + db + "' Failed to Open");
-                    }
+                    SqlCon[CacheName] = SqliteCon;
+                    SqliteCon.Open();
+                }
+                else
+                {
+                    throw new System.Exception("OpenSqliteDb: '" + db + "' Failed to Open");
                 }
             }
         }
@@ -749,11 +737,9 @@ namespace GarroRio.TAF
                 }
                 foreach (DataRow row in table.Rows)
                 {
-                    int cnt = row.ItemArray.Length;
                     Console.Write("|");
                     foreach (var col in row.ItemArray)
                     {
-                        cnt--;
                         Console.Write(string.Format("{0}|", col));
                     }
                     Console.WriteLine();
@@ -870,7 +856,7 @@ namespace GarroRio.TAF
                 // the keyword and its argument. "RANDOM UNIQUE" gives two parts and "RANDOM" gives
                 // one. With more than one space before UNIQUE, the split yields empty entries and
                 // the length is not 2.
-                PlanType = m.Groups[0].Value.ToString().TrimEnd().Split(' ');
+                PlanType = m.Groups[0].Value.TrimEnd().Split(' ');
                 switch (PlanType[0])
                 {
                     case "EVERY":
