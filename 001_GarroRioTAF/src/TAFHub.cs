@@ -1082,7 +1082,7 @@ namespace GarroRio.TAF
                     foreach (DataColumn col in dt.Columns)
                     {
                         stream.Write(QuoteCsvField(col.ColumnName));
-                        if ((cnt -= 1) > 0)
+                        if (--cnt > 0)
                         {
                             stream.Write(",");
                         }
@@ -1098,7 +1098,7 @@ namespace GarroRio.TAF
                     foreach (var col in row.ItemArray)
                     {
                         stream.Write(QuoteCsvField(col.ToString()));
-                        if ((cnt -= 1) > 0)
+                        if (--cnt > 0)
                         {
                             stream.Write(",");
                         }
